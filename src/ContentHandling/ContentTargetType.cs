@@ -1,0 +1,12 @@
+namespace NewRelic.ServerMonitor.Core.ContentHandling
+{
+    /// <summary>
+    /// Chooses where content is sent; Collector is the default value.
+    /// </summary>
+    public enum ContentTargetType
+    {
+        Collector,
+        Logging,
+        ChaosMonkey
+    }
+}

@@ -1,0 +1,10 @@
+namespace NewRelic.ServerMonitor.Core
+{
+    /// <summary>
+    /// Dump is the only member and also the default value.
+    /// </summary>
+    public enum MetricIndexControlDirectives
+    {
+        Dump
+    }
+}

@@ -1,0 +1,194 @@
+using System;
+using System.Linq;
+using System.Management;
+using System.Text;
+using System.Threading;
+
+using log4net;
+
+namespace NewRelic.ServerMonitor.Core.Providers.Disk
+{
+    internal class WMILogicalDisk : ILogicalDisk
+    {
+        /// <summary>
+        /// All three WQL queries are built once per disk with the device id escaped inside single
+        /// quotes, so an id containing a quote or backslash still forms valid WQL.
+        /// </summary>
+        public WMILogicalDisk(string deviceId)
+        {
+            DeviceId = deviceId;
+
+            var disksb = new StringBuilder( QUERY_1);
+            disksb.Append(EscapeWqlString(DeviceId));
+            disksb.Append( "'" );
+
+            _queryString = disksb.ToString();
+
+            var perfrsb= new StringBuilder( QUERY_2 );
+            perfrsb.Append(EscapeWqlString(DeviceId));
+            perfrsb.Append("'");
+
+            _queryString1 = perfrsb.ToString();
+
+            var perffsb = new StringBuilder(QUERY_3);
+            perffsb.Append(EscapeWqlString(DeviceId));
+            perffsb.Append("'");
+
+            _queryString2 = perffsb.ToString();
+        }
+
+        private static string EscapeWqlString(string value)
+        {
+            // Backslashes are doubled before quotes are escaped; doing it the other way round
+            // would double the backslash added for each quote.
+            return value == null ? null : value.Replace("\\", "\\\\").Replace("'", "\\'");
+        }
+
+        #region IDisk implementation
+
+        public string DeviceId { get; private set; }
+
+        /// <summary>
+        /// Returns null when the disk no longer matches any Win32_LogicalDisk row; a missing size
+        /// or free space reads as 0.
+        /// </summary>
+        public LogicalDiskStats GetStats()
+        {
+            using (var searcher = new ManagementObjectSearcher(_queryString))
+            {
+                var results = searcher.Execute();
+                var result = results.FirstOrDefault();
+
+                if ( result == null )
+                    return null;
+
+                var identifier = result.GetPropertyValue( "VolumeName", string.Empty );
+                var size = result.GetPropertyValue( "Size", 0UL );
+                var free = result.GetPropertyValue( "FreeSpace", 0UL );
+
+                return new LogicalDiskStats()
+                {
+                	VolumeName = identifier,
+                    SizeInBytes = size,
+                    FreeSpaceInBytes = free
+                };
+            }
+        }
+
+        /// <summary>
+        /// One raw counter sample, kept between calls so the next call can compute deltas.
+        /// </summary>
+        private class StatsMemento
+        {
+            public ulong ReadBytesPerSecond { get; set; }
+            public ulong WriteBytesPerSecond { get; set; }
+            public ulong ReadsPerSecond { get; set; }
+            public ulong WritesPerSecond { get; set; }
+            public ulong PercentReadTime { get; set; }
+            public ulong PercentWriteTime { get; set; }
+            public ulong TimeStamp { get; set; }
+            public uint AvgDiskSecPerRead { get; set; }
+            public uint AvgDiskSecPerReadBase { get; set; }
+            public uint AvgDiskSecPerWrite { get; set; }
+            public uint AvgDiskSecPerWriteBase { get; set; }
+        }
+
+        /// <summary>
+        /// Needs two successive calls; the first one only stores a baseline and returns null.
+        /// </summary>
+        public LogicalDiskIOStats GetIOStats()
+        {
+            using (var searcher2 = new ManagementObjectSearcher( _queryString1 ) )using (var searcher1 = new ManagementObjectSearcher( _queryString2 ) )
+            {
+
+                var results2 = searcher2.Execute();
+                var result2 = results2.FirstOrDefault();
+                if ( result2 == null)
+                    return null;
+                var results = searcher1.Execute();
+                var result = results.FirstOrDefault();
+
+                if ( result == null )
+                    return null;
+
+                //sampling the counters now - get all we need at once if possible
+                var now = new StatsMemento()
+                {
+                    TimeStamp = result2.GetPropertyValue("TimeStamp_Sys100NS", 0UL),
+                    ReadBytesPerSecond = result2.GetPropertyValue("DiskReadBytesPersec", 0UL),
+                    WriteBytesPerSecond = result2.GetPropertyValue("DiskWriteBytesPersec", 0UL),
+                    ReadsPerSecond = result2.GetPropertyValue("DiskReadsPersec", 0U),
+                    WritesPerSecond = result2.GetPropertyValue("DiskWritesPersec", 0U),
+                    AvgDiskSecPerRead = result2.GetPropertyValue("AvgDiskSecPerRead", 0U),
+                    AvgDiskSecPerReadBase = result2.GetPropertyValue("AvgDiskSecPerRead" +"_Base", 0U),
+                    AvgDiskSecPerWrite = result2.GetPropertyValue("AvgDiskSecPerWrite", 0U),
+                    AvgDiskSecPerWriteBase = result2.GetPropertyValue("AvgDiskSecPerWrite" +"_Base", 0U),
+                    PercentReadTime = result.GetPropertyValue("PercentDiskReadTime", 0UL),
+                    PercentWriteTime = result.GetPropertyValue("PercentDiskWriteTime", 0UL)
+                };
+
+                //store previous measurements
+                var before = Interlocked.Exchange(ref _lastStatsMemento, now);
+                // The initial memento has TimeStamp 0, so the first call returns null; a repeated
+                // timestamp would give a zero interval.
+                if (before.TimeStamp == 0 || now.TimeStamp == 0 || now.TimeStamp == before.TimeStamp )
+                    return null;
+
+                //get frequency from result2
+                var frequency = result2.GetPropertyValue("Frequency_Sys100NS", 0UL);
+                // Without a frequency the timestamp delta cannot be turned into seconds.
+                if (frequency == 0 ){
+                    return null;
+                }
+
+                //delta time
+                var diffSeconds = (now.TimeStamp - before.TimeStamp )/frequency;
+                if (diffSeconds == 0){
+                    return null;
+                }
+                float totalReadTime = 0;
+                // The average only applies when the base counter grew; a reset or wrapped counter
+                // leaves the time at 0.
+                if (before.AvgDiskSecPerReadBase != 0 && now.AvgDiskSecPerReadBase != 0 && before.AvgDiskSecPerReadBase < now.AvgDiskSecPerReadBase  )
+                    totalReadTime = (((float)(now.AvgDiskSecPerRead - before.AvgDiskSecPerRead) * 1.0f / frequency) / ((float)(now.AvgDiskSecPerReadBase - before.AvgDiskSecPerReadBase) * 1.0f));
+                float totalWriteTime = 0;
+                if (before.AvgDiskSecPerWriteBase != 0 && now.AvgDiskSecPerWriteBase != 0 && before.AvgDiskSecPerWriteBase < now.AvgDiskSecPerWriteBase)
+                    totalWriteTime = (((float)(now.AvgDiskSecPerWrite - before.AvgDiskSecPerWrite) * 1.0f / frequency) / ((float)(now.AvgDiskSecPerWriteBase - before.AvgDiskSecPerWriteBase) * 1.0f));
+                // Unsigned subtraction wraps to a very large value if a counter goes backwards.
+                var reads = now.ReadsPerSecond - before.ReadsPerSecond;
+                var writes = now.WritesPerSecond - before.WritesPerSecond ;
+                return new LogicalDiskIOStats()
+                {
+                    ReadBytesDelta = (float)(now.ReadBytesPerSecond - before.ReadBytesPerSecond),
+                    WriteBytesDelta = (float)(now.WriteBytesPerSecond - before.WriteBytesPerSecond),
+                    ReadsDelta = reads,
+                    WritesDelta = writes,
+                    TotalReadTime = totalReadTime * reads,
+                    TotalWriteTime = totalWriteTime * writes,
+
+                    ReadBytesPerSec = (float)(now.ReadBytesPerSecond - before.ReadBytesPerSecond) / ((float)diffSeconds * 1.0f),
+                    WriteBytesPerSec = (float)(now.WriteBytesPerSecond - before.WriteBytesPerSecond) / ((float)diffSeconds * 1.0f),
+                    ReadsPerSec = (float)(now.ReadsPerSecond - before.ReadsPerSecond) / ((float)diffSeconds * 1.0f),
+                    WritesPerSec = (float)(now.WritesPerSecond - before.WritesPerSecond) / ((float)diffSeconds * 1.0f),
+                    ReadPercent = now.PercentReadTime,
+                    WritePercent = now.PercentWriteTime
+                };
+            }
+        }
+
+        #endregion
+
+        private readonly String _queryString;
+        private readonly String _queryString1;
+        private readonly String _queryString2;
+
+        private const string QUERY_2 = @"SELECT Name,DiskReadBytesPersec,DiskWriteBytesPersec,DiskReadsPersec,DiskWritesPersec,AvgDiskSecPerRead,AvgDiskSecPerRead_Base,AvgDiskSecPerWrite,AvgDiskSecPerWrite_Base,TimeStamp_Sys100NS,Frequency_Sys100NS FROM Win32_PerfRawData_PerfDisk_LogicalDisk WHERE Name='";
+        private const string QUERY_3 = @"SELECT PercentDiskReadTime,PercentDiskWriteTime FROM Win32_PerfFormattedData_PerfDisk_LogicalDisk WHERE Name='";
+        private const string QUERY_1 = @"SELECT VolumeName,Size,FreeSpace FROM Win32_LogicalDisk WHERE DeviceID = '";
+        /// <summary>
+        /// Replaced atomically so concurrent callers each get a distinct previous sample.
+        /// </summary>
+        private StatsMemento _lastStatsMemento =  new StatsMemento();
+
+    }
+}

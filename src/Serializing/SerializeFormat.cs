@@ -1,0 +1,10 @@
+namespace NewRelic.ServerMonitor.Core.Serializing
+{
+    /// <summary>
+    /// Json is the only member and the default value.
+    /// </summary>
+    public enum SerializeFormat
+    {
+        Json
+    }
+}
