@@ -23,7 +23,7 @@ namespace NewRelic.ServerMonitor.Core
 
 		public IEnumerator<IContent> GetEnumerator()
 		{
-			var enumerator = _list.GetEnumerator();
+			IEnumerator<IContent> enumerator = _list.GetEnumerator();
 			Contract.Ensures(enumerator != null, "Contract.Result<IEnumerator<T>>() != null");
 			return enumerator;
 		}

@@ -9,7 +9,7 @@ namespace NewRelic.ServerMonitor.Core
 	/// Ordered list of metrics with an identity fixed at construction; a null item list yields an
 	/// empty set.
 	/// </summary>
-	internal sealed class Metrics : IMetrics
+	internal sealed class Metrics : IMetrics, IMatryoshka
 	{
 		private readonly List<IMetric> _list = new List<IMetric>();
 		private readonly Guid _id = Guid.NewGuid();

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
+using log4net.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NewRelic.ServerMonitor.Core.Collector.Configuration;

@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
-using LinFu.AOP.Interfaces;
-using NewRelic.ServerMonitor.Utilities;
 
 namespace NewRelic.ServerMonitor.Core.Collector
 {

@@ -62,6 +62,14 @@ namespace NewRelic.ServerMonitor.Core.ContentHandling
             return result;
         }
 
+        public IDisposable Subscribe(IObserver<MetricIndexControlDirectives> observer)
+        {
+            Contract.Requires(observer != null);
+            var result = _metricIndexControlOpsSubject.Subscribe(observer);
+            Contract.Ensures(result != null);
+            return result;
+        }
+
         public IDisposable Subscribe(IObserver<IMetrics> observer)
         {
             Contract.Requires(observer != null);

@@ -9,7 +9,7 @@ namespace NewRelic.ServerMonitor.Core.Packaging
 	/// Builds the request shape [0, startSeconds, endSeconds, [[indexOrName, values], ...]] from a
 	/// metric set.
 	/// </summary>
-	internal class Version12RequestPackage : IPackage
+	internal class Version12RequestPackage : IPackage, IMatryoshka
 	{
 		private readonly IMetrics _metrics;
 		private readonly Func<MetricIndexKey, MetricIndex> _indexer;

@@ -118,6 +118,7 @@ namespace NewRelic.ServerMonitor.Core.Pipelining
                 ((IObservable<MetricControlDirectives>)resultHandler).Subscribe(aggregator),
                 ((IObservable<IMetrics>)resultHandler).Subscribe(aggregator),
                 ((IObservable<IMetricIndices>)resultHandler).Subscribe(indexAggregator),
+                ((IObservable<MetricIndexControlDirectives>)resultHandler).Subscribe(indexAggregator),
                 ((IObservable<IResponse>)resultHandler).Subscribe(diagnotics),
                 scheduler.Subscribe(aggregator)
             };

@@ -12,6 +12,19 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Cpu
 	internal abstract class UsageMetric
 		: Metric
 	{
+		protected UsageMetric(UsageMetricType type, DateTime startTime, DateTime endTime, IEnumerable<float> values)
+			: base(values.UCount(), startTime, endTime, () => BuildName(type))
+		{
+			var array = values.ToArray();
+			if (!array.Any())
+				return;
+
+			_min = array.Min();
+			_max = array.Max();
+			_sum = array.Sum();
+			_squaresSum = array.SumOfSquares();
+		}
+
 		public override void Merge(Metric metric)
 		{
 			Contract.Requires(metric != null);

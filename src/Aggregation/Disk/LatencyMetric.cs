@@ -14,6 +14,24 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 		private float _max;
 		private float _squaresSum;
 
+		/// <summary>
+		/// The sample count is the number of I/O operations, not of samples, since nothing upstream
+		/// averages the totals.
+		/// </summary>
+		protected LatencyMetric(string deviceId, ReadWrite readWrite, DateTime startTime, DateTime endTime, IEnumerable<uint> counts, IEnumerable<float> totalTimes, IEnumerable<float> bytes)
+			: base(counts.Sum(), startTime, endTime, () => BuildName(deviceId, readWrite))
+		{
+			var array = totalTimes.ToArray();
+			if (!array.Any())
+				return;
+
+			_min = array.Min();
+			_max = array.Max();
+			_sum = array.Sum();
+			_bytes = bytes.Sum();
+			_squaresSum = array.SumOfSquares();
+		}
+
 		public override void Merge(Metric metric)
 		{
 			Contract.Requires(metric != null);

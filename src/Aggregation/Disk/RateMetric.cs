@@ -21,6 +21,20 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 		private float _max;
 		private float _squaresSum;
 
+		protected RateMetric(string deviceId, ReadWrite readWrite, RateMetricType type, DateTime startTime, DateTime endTime, IEnumerable<float> rates, IEnumerable<float> deltas)
+			: base(rates.UCount(), startTime, endTime, () => BuildName(deviceId, readWrite, type))
+		{
+			var array = rates.ToArray();
+			if (!array.Any())
+				return;
+
+			_min = array.Min();
+			_max = array.Max();
+			_rateSum = array.Sum();
+			_deltaSum = deltas.Sum();
+			_squaresSum = array.SumOfSquares();
+		}
+
 		public override void Merge(Metric metric)
 		{
 			Contract.Requires(metric != null);

@@ -19,6 +19,19 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 		private float _max;
 		private float _squaresSum;
 
+		protected UsageMetric(string deviceId, ReadWrite readWrite, DateTime startTime, DateTime endTime, IEnumerable<float> values)
+			: base(values.UCount(), startTime, endTime, () => BuildName(deviceId, readWrite))
+		{
+			var array = values.ToArray();
+			if (!array.Any())
+				return;
+
+			_min = array.Min();
+			_max = array.Max();
+			_sum = array.Sum();
+			_squaresSum = array.SumOfSquares();
+		}
+
 		public override void Merge(Metric metric)
 		{
 			Contract.Requires(metric != null);

@@ -12,6 +12,20 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.FileSystem {
         private ulong _max;
         private float _squaresSum;
 
+        protected FileSystemMetric(string drive, FileSystemMetricUnits units, DateTime startTime, DateTime endTime, IEnumerable<ulong> sizes, IEnumerable<ulong> used)
+            : base(used.UCount(), startTime, endTime, () => BuildName(drive, units), () => BuildScope(drive)) {
+            var usedValues = used.ToArray();
+            if(!usedValues.Any()) {
+                return;
+            }
+
+            _min = usedValues.Min();
+            _max = usedValues.Max();
+            _usedSum = usedValues.Sum();
+            _sizeSum = sizes.Sum();
+            _squaresSum = usedValues.Select(d => (float) d).SumOfSquares();
+        }
+
         /// <summary>
         /// Merging a metric of another kind keeps only the base totals; the typed sums, extremes
         /// and squares stay as they were.

@@ -2,6 +2,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Network {
     using System;
     using System.Collections.Generic;
     using System.Diagnostics.Contracts;
+    using System.Linq;
     using System.Text;
 
     internal abstract partial class RateMetric : Metric {
@@ -10,6 +11,20 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Network {
         private float _min;
         private float _max;
         private float _squaresSum;
+
+        protected RateMetric(string adapter, RateMetricType type, TxRx direction, DateTime startTime, DateTime endTime, IEnumerable<float> rates, IEnumerable<float> deltas)
+            : base(rates.UCount(), startTime, endTime, () => BuildName(adapter, direction, type)) {
+            var array = rates.ToArray();
+            if(!array.Any()) {
+                return;
+            }
+
+            _min = array.Min();
+            _max = array.Max();
+            _rateSum = array.Sum();
+            _deltaSum = deltas.Sum();
+            _squaresSum = array.SumOfSquares();
+        }
 
         /// <summary>
         /// Only rate sums, delta sums, extremes and squares of another rate metric are merged; no

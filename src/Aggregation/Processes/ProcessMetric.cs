@@ -10,6 +10,17 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Processes
 		private float _workingSet;
 		private uint _instances;
 
+		/// <summary>
+		/// One metric stands for one sample of all the instances of a process name.
+		/// </summary>
+		public ProcessMetric(string owner, string name, uint instances, DateTime startTime, DateTime endTime, float percentCpuTime, float workingSet)
+			: base(1, startTime, endTime, () => BuildName(owner, name))
+		{
+			_instances = instances;
+			_percentCpuTime = percentCpuTime;
+			_workingSet = workingSet;
+		}
+
 		internal float PercentCpuTime
 		{
 			get { return _percentCpuTime; }
@@ -17,7 +28,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Processes
 
 		public override void Merge(Metric metric)
 		{
-			Contract.Requires<ArgumentNullException>(metric != null);
+			Contract.Requires(metric != null);
 
 			base.Merge(metric);
 			var processMetric = metric as ProcessMetric;

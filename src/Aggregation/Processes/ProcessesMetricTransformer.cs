@@ -18,7 +18,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Processes
 
 		public IMetrics Transform(ISampleSet samples)
 		{
-			Contract.Requires<ArgumentNullException>(samples != null);
+			Contract.Requires(samples != null);
 			var processSamples = samples.OfType<ProcessSample>().ToArray();
 
 			if (!processSamples.Any())

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Management;
 using System.Threading;
-using NewRelic.Core;
 
 namespace NewRelic.ServerMonitor.Core.Providers.Cpu
 {

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using log4net;
+using log4net.Util;
 using System.Linq;
 
 namespace NewRelic.ServerMonitor.Core.Providers.Networking

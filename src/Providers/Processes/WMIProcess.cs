@@ -90,13 +90,13 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
                 var newMemento = new StatsMemento()
                 {
-                    TimeStamp = result.GetPropertyValue<ulong>("TimeStamp_Sys100NS"),
-                    CpuTime = result.GetPropertyValue<ulong>("PercentProcessorTime")
+                    TimeStamp = result.GetPropertyValue<ulong>("TimeStamp_Sys100NS", 0UL),
+                    CpuTime = result.GetPropertyValue<ulong>("PercentProcessorTime", 0UL)
                 };
 
                 // The swap is atomic, so concurrent callers each compare against their own
                 // previous sample.
-                var lastMemento = System.Threading.Interlocked.Exchange<StatsMemento>(ref _lastStatsMemento, newMemento);
+                var lastMemento = global::System.Threading.Interlocked.Exchange<StatsMemento>(ref _lastStatsMemento, newMemento);
 
                 //we need these values to proceed
                 if (lastMemento.TimeStamp == 0 || newMemento.TimeStamp == 0 || newMemento.TimeStamp == lastMemento.TimeStamp)
@@ -109,7 +109,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
                 // Raw counter deltas are divided and scaled to a percentage, e.g. 2,000,000 CPU
                 // ticks over 10,000,000 timestamp ticks gives 20.
                 var cpu = (float)(newMemento.CpuTime - lastMemento.CpuTime) * 1.0F / (((float)(newMemento.TimeStamp - lastMemento.TimeStamp)) * 1.0F) * 100;
-                var ws = result.GetPropertyValue<UInt64>("WorkingSet");
+                var ws = result.GetPropertyValue<UInt64>("WorkingSet", 0UL);
                 return new ProcessStats
                 {
                     PercentProcessorTime = cpu,

@@ -16,7 +16,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
         private const string ProcessesQuery = "SELECT Name, Handle, ProcessId FROM Win32_Process";
 
         //we want to initialize the cpu performance counters in the background
-        public WMIProcessesProvider()
+        public void RunTasks()
         {
             // Warms up by taking one sample per process, so each cached WMIProcess already has a
             // baseline before the first real read.
@@ -55,7 +55,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
                 // Swaps in an empty cache: processes seen before keep their WMIProcess and CPU
                 // baseline, while exited ones drop out.
-                var existingProcesses = System.Threading.Interlocked.Exchange<Dictionary<uint, WMIProcess>>(ref _processes, new Dictionary<uint, WMIProcess>());
+                var existingProcesses = global::System.Threading.Interlocked.Exchange<Dictionary<uint, WMIProcess>>(ref _processes, new Dictionary<uint, WMIProcess>());
 
                 foreach (var result in results)
                 {

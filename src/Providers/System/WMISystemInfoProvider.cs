@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using log4net;
 using log4net.Util;
-using NewRelic.ServerMonitor.Utilities;
 
 namespace NewRelic.ServerMonitor.Core.Providers.System
 {
