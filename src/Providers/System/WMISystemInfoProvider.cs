@@ -40,6 +40,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
         /// Each key in AWSEnvironmentKeys is appended to this prefix to form one request.
         /// </summary>
         private const string AWS_Metadata_URL_Prefix = "http://169.254.169.254/latest/meta-data/";
+        private static readonly string s_metadataUrlPrefix = global::System.Configuration.ConfigurationManager.AppSettings["AwsMetadataUrlPrefix"] ?? AWS_Metadata_URL_Prefix;
         private static readonly ILog s_log = DI.GetLogger<WMISystemInfoProvider>();
 
         public string ArchitectureName
@@ -118,7 +119,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
             // query produced nothing.
             result["distro(codename)"] = _operatingSystemShortNameLazy.Value ?? "Windows Unknown";
             result["distro(release)"] = _operatingSystemShortNameLazy.Value ?? "Windows Unknown";
-            result["Daemon Version"] = Assembly.GetEntryAssembly().GetName().Version.ToString();
+            result["Daemon Version"] = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
 
             // Added last; these keys all start with "aws(", so they never collide with the fixed
             // keys above.
@@ -147,7 +148,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
         private static string GetAWSEnvironmentValue(string key)
         {
             string value = String.Empty;
-            var request = (HttpWebRequest)WebRequest.Create(AWS_Metadata_URL_Prefix + key);
+            var request = (HttpWebRequest)WebRequest.Create(s_metadataUrlPrefix + key);
             request.Method = "GET";
             request.Accept = "*/*";
             // Milliseconds. On a host without the metadata service, each of the five keys can wait
