@@ -64,7 +64,7 @@ namespace NewRelic.ServerMonitor.Core.Tests
         }
 
         [Fact]
-        public void HarvestIsPackagedSerializedDeflatedAndHandedToTheLoggingTarget()
+        public async Task HarvestIsPackagedSerializedDeflatedAndHandedToTheLoggingTarget()
         {
             var handler = new ContentsHandler(ContentTargetType.Logging);
             var result = new TaskCompletionSource<IContentsHandlerResult>();
@@ -73,9 +73,9 @@ namespace NewRelic.ServerMonitor.Core.Tests
             {
                 Harvest(25);
 
-                Assert.True(result.Task.Wait(TimeSpan.FromSeconds(10)));
-                var request = result.Task.Result.Request;
-                Assert.Null(result.Task.Result.Response);
+                Assert.Same(result.Task, await Task.WhenAny(result.Task, Task.Delay(TimeSpan.FromSeconds(10))));
+                var request = (await result.Task).Request;
+                Assert.Null((await result.Task).Response);
                 Assert.Equal(ContentEncoding.Deflate, request.ContentEncoding);
                 var entries = Entries(request);
                 Assert.Equal(2, entries.Count);

@@ -52,7 +52,8 @@ namespace NewRelic.ServerMonitor.Core.Tests
                 using (var program = Process.Start(start))
                 {
                     program.BeginOutputReadLine();
-                    CollectorTests.WaitFor(() => collector.Calls.Count(c => c.Method == "metric_data") >= 2);
+                    // metric ids came back and a later harvest sent them
+                    CollectorTests.WaitFor(() => collector.Calls.Any(c => c.Method == "metric_data" && c.Body[3].Any(e => e[0].Type == JTokenType.Integer)));
                     program.StandardInput.Write('\x03');
                     program.StandardInput.Flush();
                     Assert.True(program.WaitForExit(60000));
@@ -72,7 +73,6 @@ namespace NewRelic.ServerMonitor.Core.Tests
                 var names = sent.SelectMany(c => c.Body[3]).Where(e => e[0].Type == JTokenType.Object).Select(e => (string)e[0]["name"]).ToList();
                 Assert.Contains("System/CPU/User/percent", names);
                 Assert.Contains("System/PhysicalMemory/Free[bytes]", names);
-                Assert.Contains(sent[1].Body[3], e => e[0].Type == JTokenType.Integer);
 
                 Assert.Equal("shutdown", calls.Last().Method);
                 Assert.Equal(runId, calls.Last().Query["run_id"]);

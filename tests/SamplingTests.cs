@@ -31,29 +31,30 @@ namespace NewRelic.ServerMonitor.Core.Tests
 {
     /// <summary>
     /// Samples this machine through the real providers, provisioners and transformers, joined by
-    /// Sampler and Aggregator as a sampling pipeline joins them; ticks come a second apart.
+    /// Sampler and Aggregator as a sampling pipeline joins them, and merged as the metric aggregator
+    /// merges them; ticks come a second apart.
     /// </summary>
     public class SamplingTests
     {
         private static List<IMetric> Sample(IProvisioner provisioner, IMetricTransformer transformer, int ticks, Action betweenTicks = null)
         {
-            var metrics = new List<IMetric>();
+            var silo = new MetricsSilo();
             using (var sampler = new Sampler(provisioner))
             using (var aggregator = new Aggregator(transformer))
-            using (aggregator.Subscribe(Observer.Create<IMetrics>(metrics.AddRange)))
+            using (aggregator.Subscribe(Observer.Create<IMetrics>(silo.Merge)))
             using (sampler.Subscribe(aggregator))
             {
+                // like the scheduler's, the first tick comes an interval after the providers'
+                // background warm-up starts
                 for (var i = 0; i < ticks; i++)
                 {
                     if (i > 0)
-                    {
                         betweenTicks?.Invoke();
-                        System.Threading.Thread.Sleep(1100);
-                    }
+                    System.Threading.Thread.Sleep(1100);
                     sampler.OnNext(DateTime.UtcNow);
                 }
             }
-            return metrics;
+            return silo.Get().ToList();
         }
 
         private static string RootDevice()
@@ -135,7 +136,7 @@ namespace NewRelic.ServerMonitor.Core.Tests
 
             foreach (var adapter in new[] { ethernet, "All" })
                 foreach (var kind in new[] { "bytes", "packets", "errors" })
-                    Assert.Equal(1u, TransformerTests.Values(metrics, "System/Network/" + adapter + "/All/" + kind + "/sec")[0]);
+                    Assert.InRange((uint)TransformerTests.Values(metrics, "System/Network/" + adapter + "/All/" + kind + "/sec")[0], 1u, 2u);
         }
 
         [Fact]

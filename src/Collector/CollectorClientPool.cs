@@ -28,9 +28,14 @@ namespace NewRelic.ServerMonitor.Core.Collector
 			get { return _instanceLazy.Value; }
 		}
 
+		/// <summary>
+		/// One session attempt at a time, so sends that overlap open one session, not several.
+		/// </summary>
+		private readonly SemaphoreSlim _sessionLock = new SemaphoreSlim(1);
+
 		public IContentTarget GetInstance()
 		{
-			return new PooledContentTarget(Instance);
+			return new PooledContentTarget(this);
 		}
 
 		/// <summary>
@@ -39,23 +44,35 @@ namespace NewRelic.ServerMonitor.Core.Collector
 		/// </summary>
 		private class PooledContentTarget : IContentTarget
 		{
-			private readonly ICollectorClientImpl _client;
+			private readonly CollectorClientPool _pool;
 
-			public PooledContentTarget(ICollectorClientImpl client)
+			public PooledContentTarget(CollectorClientPool pool)
 			{
-				_client = client;
+				_pool = pool;
 			}
 
 			public async Task<IResponseContent> SendContentAsync(IContent content, CancellationToken cancellation)
 			{
-				if (!_client.HasSession)
+				var client = _pool.Instance;
+				if (!client.HasSession)
 				{
-					var response = await _client.EstablishSessionAsync(cancellation);
-					if (!_client.HasSession)
-						return response;
+					await _pool._sessionLock.WaitAsync(cancellation);
+					try
+					{
+						if (!client.HasSession)
+						{
+							var response = await client.EstablishSessionAsync(cancellation);
+							if (!client.HasSession)
+								return response;
+						}
+					}
+					finally
+					{
+						_pool._sessionLock.Release();
+					}
 				}
 
-				return await _client.SendContentAsync(content, cancellation);
+				return await client.SendContentAsync(content, cancellation);
 			}
 
 			/// <summary>

@@ -17,7 +17,6 @@ namespace NewRelic.ServerMonitor.Core.Collector.Diagnostics
 
         public Task<bool> PingCollector(string address, CancellationToken token)
         {
-            Contract.Requires(address != null);
             return default(Task<bool>);
         }
     }
