@@ -1,5 +1,5 @@
-// Stand-in for the LinFu.IoC container (not served here): keeps one instance per service type and
-// name; the arguments GetService takes are not used.
+// Stand-in for the LinFu.IoC container (not served here): keeps one instance per service type,
+// registered without a name; the arguments GetService takes are not used.
 using System;
 using System.Collections.Generic;
 using LinFu.IoC.Interfaces;
@@ -9,7 +9,6 @@ namespace LinFu.IoC.Interfaces
     public interface IServiceContainer
     {
         void AddService<TService>(TService service);
-        void AddService<TService>(string serviceName, TService service);
         TService GetService<TService>(params object[] additionalArguments);
         TService GetService<TService>(string serviceName, params object[] additionalArguments);
     }
@@ -23,13 +22,8 @@ namespace LinFu.IoC
 
         public void AddService<TService>(TService service)
         {
-            AddService(null, service);
-        }
-
-        public void AddService<TService>(string serviceName, TService service)
-        {
             lock (_services)
-                _services[Tuple.Create(typeof(TService), serviceName)] = service;
+                _services[Tuple.Create(typeof(TService), (string)null)] = service;
         }
 
         public TService GetService<TService>(params object[] additionalArguments)

@@ -6,11 +6,6 @@ namespace System.Threading.Tasks
 {
     public static class TaskEx
     {
-        public static Task Run(Action action)
-        {
-            return Task.Run(action);
-        }
-
         public static Task<TResult> Run<TResult>(Func<TResult> function)
         {
             return Task.Run(function);

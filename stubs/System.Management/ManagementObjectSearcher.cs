@@ -91,11 +91,6 @@ namespace System.Management
             _objects = objects;
         }
 
-        public int Count
-        {
-            get { return _objects.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return _objects.GetEnumerator();
