@@ -163,11 +163,11 @@ namespace NewRelic.ServerMonitor.Core
         /// <returns>An <see cref="IEnumerable{T}"/> that contains distinct elements from the source sequence.</returns>
         private static IEnumerable<TSource> DistinctByImpl<TSource, TKey>(IEnumerable<TSource> source, Func<TSource, TKey> keySelector, IEqualityComparer<TKey> comparer)
         {
-            // Keeps the first element for each key, in source order. The key set lives as long as
-            // the returned query, so a second enumeration finds every key already present and
-            // yields nothing.
+            // Keeps the first element for each key, in source order. Each enumeration starts a new
+            // key set.
             var knownKeys = new HashSet<TKey>(comparer);
-            return source.Where(element => knownKeys.Add(keySelector(element)));
+            foreach (var element in source.Where(element => knownKeys.Add(keySelector(element))))
+                yield return element;
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Mime;
 using System.Net.Sockets;
 using System.Reactive;
 using System.Threading;
@@ -60,6 +61,21 @@ namespace NewRelic.ServerMonitor.Core.Tests
             for (var i = 0; i < overrides.Length; i += 2)
                 settings[overrides[i]] = overrides[i + 1];
             return new CollectorClientConfig(settings);
+        }
+
+        [Fact]
+        public void TheWebClientReadsBackTheHeadersItSet()
+        {
+            using (var client = new CollectorWebClient())
+            {
+                client.ContentType = new ContentType("application/json");
+                client.ContentEncoding = ContentEncoding.Deflate;
+                client.UserAgent = "agent/1";
+
+                Assert.Equal("application/json", client.ContentType.MediaType);
+                Assert.Equal(ContentEncoding.Deflate, client.ContentEncoding);
+                Assert.Equal("agent/1", client.UserAgent);
+            }
         }
 
         [Fact]

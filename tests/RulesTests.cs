@@ -32,6 +32,15 @@ namespace NewRelic.ServerMonitor.Core.Tests
         }
 
         [Fact]
+        public void DistinctByYieldsTheSameOnEveryEnumeration()
+        {
+            var distinct = new[] { "a1", "b1", "a2" }.DistinctBy(s => s[0]);
+
+            Assert.Equal(2, distinct.Count());
+            Assert.Equal(new[] { "a1", "b1" }, distinct);
+        }
+
+        [Fact]
         public void DeflatedContentInflatesBackWithTheAdler32Checksum()
         {
             var content = new ResponseContent(Encoding.UTF8.GetBytes("Wikipedia"), Encoding.UTF8, ContentEncoding.Identity);

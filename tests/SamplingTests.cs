@@ -70,7 +70,8 @@ namespace NewRelic.ServerMonitor.Core.Tests
             foreach (var name in new[] { "System/CPU/User/percent", "System/CPU/System/percent" })
             {
                 var values = TransformerTests.Values(metrics, name);
-                Assert.Equal(1u, values[0]);
+                // the provider's warm-up takes the baseline, so both ticks give a sample
+                Assert.Equal(2u, values[0]);
                 Assert.InRange((float)values[1], 0f, 100f);
             }
         }
@@ -128,6 +129,16 @@ namespace NewRelic.ServerMonitor.Core.Tests
         }
 
         [Fact]
+        public void DiskRatesNeedNoWholeSecondBetweenCalls()
+        {
+            var disk = new WMILogicalDisk(RootDevice());
+
+            Assert.Null(disk.GetIOStats());
+            System.Threading.Thread.Sleep(300);
+            Assert.NotNull(disk.GetIOStats());
+        }
+
+        [Fact]
         public void EthernetAdaptersAndAllReportBytesPacketsAndErrors()
         {
             var ethernet = Directory.GetDirectories("/sys/class/net").Select(Path.GetFileName).First(n => File.ReadAllText("/sys/class/net/" + n + "/type").Trim() == "1");
@@ -145,6 +156,20 @@ namespace NewRelic.ServerMonitor.Core.Tests
             var metrics = Sample(new ProcessesProvisioner(new DiagnosticsProcessesProvider()), new ProcessesMetricTransformer(new WMICpusProvider()), 2);
 
             Assert.Contains(metrics, m => m.Name == "ProcessSamples/" + Environment.UserName + "/" + Process.GetCurrentProcess().ProcessName);
+        }
+
+        [Fact]
+        public void QueriesRunningAtOnceEachGetEveryProcessAndAdapter()
+        {
+            var processes = new DiagnosticsProcessesProvider();
+            processes.RunTasks();
+            var adapters = new WMIAdaptersProvider();
+
+            var results = Enumerable.Range(0, 4).AsParallel().WithDegreeOfParallelism(4)
+                .Select(i => new { Processes = processes.GetProcesses()?.ToList(), Adapters = adapters.GetAdapters()?.ToList() }).ToList();
+
+            Assert.All(results, r => Assert.Contains(r.Processes, p => p.ProcessId == (uint)Process.GetCurrentProcess().Id));
+            Assert.All(results, r => Assert.Equal(Directory.GetDirectories("/sys/class/net").Count(n => File.ReadAllText(n + "/type").Trim() == "1"), r.Adapters.Count));
         }
 
         [Fact]

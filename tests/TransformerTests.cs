@@ -67,6 +67,24 @@ namespace NewRelic.ServerMonitor.Core.Tests
         }
 
         [Fact]
+        public void TheTotalInstanceIsNotCountedAgainInAll()
+        {
+            var samples = new SampleSet(
+                new DiskRate(T0, "sda", new DiskPart(100, 1000), new DiskPart(200, 2000), new DiskPart(1, 10), new DiskPart(2, 20)),
+                new DiskRate(T0, "_Total", new DiskPart(100, 1000), new DiskPart(200, 2000), new DiskPart(1, 10), new DiskPart(2, 20)),
+                new DiskUsage(T0, "sda", 10, 20),
+                new DiskUsage(T0, "_Total", 10, 20),
+                new DiskLatency(T0, "sda", new LatencyPart(3, 0.5f, 300), new LatencyPart(5, 1.5f, 500)),
+                new DiskLatency(T0, "_Total", new LatencyPart(3, 0.5f, 300), new LatencyPart(5, 1.5f, 500)));
+
+            var metrics = new LogicalDiskMetricTransformer().Transform(samples);
+
+            Assert.Equal(new object[] { 1u, 200f, 2000f, 200f, 200f, 40000f }, Values(metrics, "System/Disk/All/Writes/bytes/sec"));
+            Assert.Equal(new object[] { 1u, 30f, 0, 30f, 30f, 900f }, Values(metrics, "System/Disk/All/Utilization/percent"));
+            Assert.Equal(new object[] { 5u, 1.5f, 500f, 1.5f, 1.5f, 2.25f }, Values(metrics, "System/Disk/All/Writes"));
+        }
+
+        [Fact]
         public void FileSystemSamplesBecomeUsedKilobytesScopedToTheirDisk()
         {
             var metrics = new FileSystemMetricTransformer().Transform(new SampleSet(

@@ -78,7 +78,10 @@ namespace NewRelic.ServerMonitor.Core.Aggregation
 						break;
 				}
 			}
-			catch (Exception) { }
+			catch (Exception ex)
+			{
+				s_log.ObserverMethod(() => "OnNext<MetricIndexControlDirectives>", ex);
+			}
 		}
 
 		void IObserver<MetricIndexControlDirectives>.OnError(Exception error)

@@ -17,7 +17,7 @@ namespace NewRelic.ServerMonitor.Core.Collector
 
         public new ContentType ContentType
         {
-            get { return new ContentType(Headers.Get(HttpRequestHeader.ContentType.ToString())); }
+            get { return new ContentType(Headers[HttpRequestHeader.ContentType]); }
             // Headers.Add on a header already present appends another value instead of replacing
             // it, so set each of these once per client.
             set { Headers.Add(HttpRequestHeader.ContentType, value.ToString()); }
@@ -26,13 +26,13 @@ namespace NewRelic.ServerMonitor.Core.Collector
         public new ContentEncoding ContentEncoding
         {
             // Throws if the header is absent or holds a value that is not a ContentEncoding name.
-            get { return (ContentEncoding)Enum.Parse(typeof(ContentEncoding), Headers.Get(HttpRequestHeader.ContentEncoding.ToString())); }
+            get { return (ContentEncoding)Enum.Parse(typeof(ContentEncoding), Headers[HttpRequestHeader.ContentEncoding]); }
             set { Headers.Add(HttpRequestHeader.ContentEncoding, value.ToString()); }
         }
 
         public new string UserAgent
         {
-            get { return Headers.Get(HttpRequestHeader.UserAgent.ToString()); }
+            get { return Headers[HttpRequestHeader.UserAgent]; }
             set { Headers.Add(HttpRequestHeader.UserAgent, value); }
         }
 

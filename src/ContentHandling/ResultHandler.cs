@@ -96,11 +96,12 @@ namespace NewRelic.ServerMonitor.Core.ContentHandling
 
         public void Dispose()
         {
-            // Only these three subjects are disposed. The response, metric index and index control
-            // subjects stay open after Dispose.
             _metricControlOpsSubject.Dispose();
+            _metricIndexControlOpsSubject.Dispose();
             _metricsSubject.Dispose();
             _resultSubject.Dispose();
+            _responseSubject.Dispose();
+            _metricIndicesSubject.Dispose();
         }
 
         internal void HandleResult(IResultPackage result)

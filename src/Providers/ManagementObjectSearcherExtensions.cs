@@ -25,9 +25,9 @@ namespace NewRelic.ServerMonitor.Core.Providers
 
 			try
 			{
-				var moc = searcher.Get();
-				return moc.Cast<ManagementObject>()
-					.ToList();
+				using (var moc = searcher.Get())
+					return moc.Cast<ManagementObject>()
+						.ToList();
 			}
 			catch (ManagementException ex)
 			{
@@ -46,9 +46,9 @@ namespace NewRelic.ServerMonitor.Core.Providers
 
 			try
 			{
-				var moc = searcher.Get();
-				return moc.Cast<ManagementObject>()
-					.FirstOrDefault();
+				using (var moc = searcher.Get())
+					return moc.Cast<ManagementObject>()
+						.FirstOrDefault();
 			}
 			catch (ManagementException ex)
 			{

@@ -74,7 +74,7 @@ namespace NewRelic.ServerMonitor.Core.Serializing
 
 				// Calling AsObject here forces the lazy deserialization, so parse errors end in
 				// the catch below.
-				s_log.DebugExt(() => string.Format("Deserialized response into package containing {0}", response.AsObject().GetType()));
+				s_log.DebugExt(() => string.Format("Deserialized response into package containing {0}", response.AsObject()?.GetType()));
 
 				_subject.OnNext(_packageFactoryFunc(handlerResult.Request, response, handlerResult.Fault));
 			}

@@ -29,6 +29,8 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 		private static void AddMetrics(RateSample[] rateSamples, IMetrics metrics)
 		{
+			// The "_Total" instance repeats the disks' sum, so it is left out of both sets.
+			rateSamples = rateSamples.Where(d => d.DeviceId != "_Total").ToArray();
 			// Needed because the metric constructors call Min and Max, which throw on an empty
 			// sequence.
 			if (!rateSamples.Any())
@@ -49,8 +51,6 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 			// All-device metrics
 			const string deviceIdAll = "All";
-			// The all-device metrics also include any "_Total" samples in the input, so those
-			// count alongside the per-device ones.
 			metrics.Add(new WriteBytesRateMetric(deviceIdAll, rateSamples));
 			metrics.Add(new ReadBytesRateMetric(deviceIdAll, rateSamples));
 
@@ -63,6 +63,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 		private static void AddMetrics(UsageSample[] usageSamples, IMetrics metrics)
 		{
+			usageSamples = usageSamples.Where(d => d.DeviceId != "_Total").ToArray();
 			// Needed because the metric constructors throw on an empty sequence.
 			if (!usageSamples.Any())
 				return;
@@ -89,6 +90,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 		private static void AddMetrics(LatencySample[] responseSamples, IMetrics metrics)
 		{
+			responseSamples = responseSamples.Where(d => d.DeviceId != "_Total").ToArray();
 			// Needed because the metric constructors throw on an empty sequence.
 			if (!responseSamples.Any())
 				return;

@@ -14,10 +14,10 @@ namespace NewRelic.ServerMonitor.Core.Providers.Cpu
         public WMICpusProvider()
         {
             // Starts the processor query on a background task so the first GetCpus call usually
-            // finds the lazy value ready; the continuation only runs on success and its result is
-            // discarded.
-            TaskEx.Run(() => _cpusLazy.Value)
-                .ContinueWith(t => t.Result.Select(d => d.GetStats()), TaskContinuationOptions.OnlyOnRanToCompletion);
+            // finds the lazy value ready; the continuation takes each CPU's baseline sample and its
+            // result is discarded.
+            TaskEx.Run(() => GetCpus())
+                .ContinueWith(t => t.Result == null ? null : t.Result.Select(d => d.GetStats()).ToList(), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 
         public void Dispose()

@@ -142,7 +142,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
                 }
 
                 //delta time
-                var diffSeconds = (now.TimeStamp - before.TimeStamp )/frequency;
+                var diffSeconds = (float)(now.TimeStamp - before.TimeStamp )/frequency;
                 if (diffSeconds == 0){
                     return null;
                 }

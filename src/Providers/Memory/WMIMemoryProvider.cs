@@ -28,7 +28,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Memory
         { 
             //on error? oh well we'll find out when querying it
             TaskEx.Run(() => GetMemory())
-                .ContinueWith((t) => t.Result.Select(d => d.GetStats()), TaskContinuationOptions.OnlyOnRanToCompletion);
+                .ContinueWith((t) => t.Result == null ? null : t.Result.Select(d => d.GetStats()).ToList(), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 
         public void Dispose()
@@ -58,7 +58,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Memory
             {
                 var query = results.Execute();
 
-                if (query == null)
+                // A failed query yields no rows; with no banks to split the memory over, there is
+                // nothing to report.
+                if (query == null || !query.Any())
                     return null;
 
                 // Usable memory is split evenly across the banks, whatever each bank's Capacity

@@ -15,6 +15,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Networking
 		private static readonly ILog s_log = DI.GetLogger<WMIAdaptersProvider>();
 
 		private Dictionary<uint, WMIAdapter> _adapters = new Dictionary<uint, WMIAdapter>();
+		private readonly object _queryLock = new object();
 
 		public WMIAdaptersProvider()
 		{
@@ -31,7 +32,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Networking
 		{
 			try
 			{
-				return QueryAdaptersInternal();
+				// The warm-up and a caller may query at once; each pass swaps and fills _adapters.
+				lock (_queryLock)
+					return QueryAdaptersInternal();
 			}
 			catch (Exception ex)
 			{

@@ -51,28 +51,29 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 		{
 			// Throws once the process has exited; GetStats then returns null and the stored
 			// memento stays as it was.
-			var result = Process.GetProcessById((int)ProcessId);
-
-			var statsMemento = new StatsMemento
+			using (var result = Process.GetProcessById((int)ProcessId))
 			{
-				TimeStamp = DateTime.UtcNow.Ticks,
-				CpuTime = result.TotalProcessorTime.Ticks
-			};
+				var statsMemento = new StatsMemento
+				{
+					TimeStamp = DateTime.UtcNow.Ticks,
+					CpuTime = result.TotalProcessorTime.Ticks
+				};
 
-			// The first call sees the initial zero memento and returns null. A repeat within the
-			// same clock tick also returns null, which avoids dividing by zero.
-			var lastMemento = Interlocked.Exchange(ref _lastStatsMemento, statsMemento);
-			if (lastMemento.TimeStamp == 0 || statsMemento.TimeStamp == 0 || statsMemento.TimeStamp == lastMemento.TimeStamp)
-				return null;
+				// The first call sees the initial zero memento and returns null. A repeat within the
+				// same clock tick also returns null, which avoids dividing by zero.
+				var lastMemento = Interlocked.Exchange(ref _lastStatsMemento, statsMemento);
+				if (lastMemento.TimeStamp == 0 || statsMemento.TimeStamp == 0 || statsMemento.TimeStamp == lastMemento.TimeStamp)
+					return null;
 
-			// CPU ticks over wall ticks, not divided by core count. 0.5 s of CPU in 1 s gives 50;
-			// 2 s in 1 s gives 200.
-			var percentProcessorTime = (statsMemento.CpuTime - lastMemento.CpuTime) * 1f / ((statsMemento.TimeStamp - lastMemento.TimeStamp) * 1f) * 100;
-			return new ProcessStats
-			{
-				PercentProcessorTime = percentProcessorTime,
-				WorkingSet = (ulong)result.WorkingSet64
-			};
+				// CPU ticks over wall ticks, not divided by core count. 0.5 s of CPU in 1 s gives 50;
+				// 2 s in 1 s gives 200.
+				var percentProcessorTime = (statsMemento.CpuTime - lastMemento.CpuTime) * 1f / ((statsMemento.TimeStamp - lastMemento.TimeStamp) * 1f) * 100;
+				return new ProcessStats
+				{
+					PercentProcessorTime = percentProcessorTime,
+					WorkingSet = (ulong)result.WorkingSet64
+				};
+			}
 		}
 	}
 }

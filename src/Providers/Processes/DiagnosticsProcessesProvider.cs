@@ -17,6 +17,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 		private static readonly ILog s_log = DI.GetLogger<DiagnosticsProcessesProvider>();
 
 		private Dictionary<uint, DiagnosticsProcess> _processes = new Dictionary<uint, DiagnosticsProcess>();
+		private readonly object _queryLock = new object();
 
 		public DiagnosticsProcessesProvider()
 		{
@@ -41,7 +42,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 		{
 			try
 			{
-				return QueryProcessesInternal();
+				// The warm-up and a caller may query at once; each pass swaps and fills _processes.
+				lock (_queryLock)
+					return QueryProcessesInternal();
 			}
 			catch (Exception ex)
 			{
@@ -78,6 +81,8 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 				}
 				_processes.Add(processId, process);
 			}
+			foreach (var result in processes)
+				result.Dispose();
 			return _processes.Values;
 		}
 

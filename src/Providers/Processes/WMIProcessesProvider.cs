@@ -12,6 +12,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
         static readonly log4net.ILog s_log = DI.GetLogger<WMIProcessesProvider>();
         
         Dictionary<uint, WMIProcess> _processes = new Dictionary<uint, WMIProcess>();
+        private readonly object _queryLock = new object();
 
         private const string ProcessesQuery = "SELECT Name, Handle, ProcessId FROM Win32_Process";
 
@@ -21,7 +22,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
             // Warms up by taking one sample per process, so each cached WMIProcess already has a
             // baseline before the first real read.
             TaskEx.Run(() => GetProcesses())
-            .ContinueWith((t) => t.Result.Select(d => d.GetStats()).ToList(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            .ContinueWith((t) => t.Result == null ? null : t.Result.Select(d => d.GetStats()).ToList(), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 
 
@@ -34,7 +35,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
         {
             try
             {
-                return QueryProcessesInternal();
+                // The warm-up and a caller may query at once; each pass swaps and fills _processes.
+                lock (_queryLock)
+                    return QueryProcessesInternal();
             }
             catch (Exception ex)
             {

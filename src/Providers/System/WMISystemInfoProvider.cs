@@ -89,7 +89,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
             // Keys use two digits in WMI enumeration order, "CPU #00", "CPU #01"; a 101st
             // processor would get "CPU #100".
             var ix = 0;
-            foreach (var processorMetaData in _processorsMetaData.Value)
+            foreach (var processorMetaData in _processorsMetaData.Value ?? new List<ProcessorMetaData>())
             {
                 var key = string.Format("CPU #{0:D2}", ix++);
 
