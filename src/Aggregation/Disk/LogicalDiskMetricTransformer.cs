@@ -17,10 +17,13 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 			Contract.Requires(samples != null);
 
 			var metrics = new Metrics();
+			// The "_Total" instance repeats the disks' sum, so it is left out of the by-device and
+			// all-device metrics alike.
+			var diskSamples = samples.OfType<DiskSample>().Where(d => d.DeviceId != "_Total").ToArray();
 
-			AddMetrics(samples.OfType<RateSample>().ToArray(), metrics);
-			AddMetrics(samples.OfType<UsageSample>().ToArray(), metrics);
-			AddMetrics(samples.OfType<LatencySample>().ToArray(), metrics);
+			AddMetrics(diskSamples.OfType<RateSample>().ToArray(), metrics);
+			AddMetrics(diskSamples.OfType<UsageSample>().ToArray(), metrics);
+			AddMetrics(diskSamples.OfType<LatencySample>().ToArray(), metrics);
 
 			return metrics;
 		}
@@ -29,8 +32,6 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 		private static void AddMetrics(RateSample[] rateSamples, IMetrics metrics)
 		{
-			// The "_Total" instance repeats the disks' sum, so it is left out of both sets.
-			rateSamples = rateSamples.Where(d => d.DeviceId != "_Total").ToArray();
 			// Needed because the metric constructors call Min and Max, which throw on an empty
 			// sequence.
 			if (!rateSamples.Any())
@@ -63,7 +64,6 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 		private static void AddMetrics(UsageSample[] usageSamples, IMetrics metrics)
 		{
-			usageSamples = usageSamples.Where(d => d.DeviceId != "_Total").ToArray();
 			// Needed because the metric constructors throw on an empty sequence.
 			if (!usageSamples.Any())
 				return;
@@ -90,7 +90,6 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 
 		private static void AddMetrics(LatencySample[] responseSamples, IMetrics metrics)
 		{
-			responseSamples = responseSamples.Where(d => d.DeviceId != "_Total").ToArray();
 			// Needed because the metric constructors throw on an empty sequence.
 			if (!responseSamples.Any())
 				return;
