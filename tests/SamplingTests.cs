@@ -72,7 +72,8 @@ namespace NewRelic.ServerMonitor.Core.Tests
                 var values = TransformerTests.Values(metrics, name);
                 // the provider's warm-up takes the baseline, so both ticks give a sample
                 Assert.Equal(2u, values[0]);
-                Assert.InRange((float)values[1], 0f, 100f);
+                Assert.InRange((float)values[3], 0f, 100f);
+                Assert.InRange((float)values[4], 0f, 100f);
             }
         }
 
