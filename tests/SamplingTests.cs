@@ -130,13 +130,16 @@ namespace NewRelic.ServerMonitor.Core.Tests
         }
 
         [Fact]
-        public void DiskRatesNeedNoWholeSecondBetweenCalls()
+        public void DiskAndAdapterRatesNeedNoWholeSecondBetweenCalls()
         {
             var disk = new WMILogicalDisk(RootDevice());
+            var adapter = new WMIAdaptersProvider().GetAdapters().First();
 
             Assert.Null(disk.GetIOStats());
+            adapter.GetStats();
             System.Threading.Thread.Sleep(300);
             Assert.NotNull(disk.GetIOStats());
+            Assert.NotNull(adapter.GetStats());
         }
 
         [Fact]

@@ -98,9 +98,8 @@ namespace NewRelic.ServerMonitor.Core.Providers.Networking
                     return null;
 
                 // Timestamps are in 100 ns ticks and frequency is ticks per second, so this gives
-                // whole seconds. For example, 150,000,000 ticks at 10,000,000 per second is 15 s.
-                // Less than one second gives 0, and the reading is then skipped.
-                ulong elapsedSecs = (curr.TimeStamp - last.TimeStamp) / frequency;
+                // seconds. For example, 150,000,000 ticks at 10,000,000 per second is 15 s.
+                float elapsedSecs = (float)(curr.TimeStamp - last.TimeStamp) / frequency;
                 if (elapsedSecs == 0) //divide by zero guard
                     return null;
 
