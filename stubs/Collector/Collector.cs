@@ -81,6 +81,8 @@ namespace StandInCollector
                 {
                     if (context.Request.Url.AbsolutePath != EndpointPath)
                     {
+                        // Mono's client fails the next request on a connection kept open after a 404.
+                        response.KeepAlive = false;
                         response.StatusCode = 404;
                         continue;
                     }
