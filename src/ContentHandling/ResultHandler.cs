@@ -188,12 +188,12 @@ namespace NewRelic.ServerMonitor.Core.ContentHandling
 
             // A response object is either a protocol error or a metric index request. A protocol
             // error takes priority, so indices are not published for errors.
-            var ack = obj as IProtocolError;
+            var protocolError = obj as IProtocolError;
             var requestMetricIndices = obj as IMetricIndices;
 
-            if (ack != null)
+            if (protocolError != null)
             {
-                if (ack.IsRecoverable())
+                if (protocolError.IsRecoverable())
                 {
                     RepublishMetrics(metrics);
                 }

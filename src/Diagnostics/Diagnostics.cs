@@ -23,7 +23,7 @@ namespace NewRelic.ServerMonitor.Core.Diagnostics
         private readonly Subject<HostControlDirectives> _hostControlOpsSubject = new Subject<HostControlDirectives>();
         private readonly Subject<MetricControlDirectives> _metricControlOpsSubject = new Subject<MetricControlDirectives>();
         private readonly Subject<MetricIndexControlDirectives> _metricIndexControlOpsSubject = new Subject<MetricIndexControlDirectives>();
-        private readonly Dictionary<string, uint> _observeredErrors = new Dictionary<string, uint>();
+        private readonly Dictionary<string, uint> _observedErrors = new Dictionary<string, uint>();
         
         private const uint MaxConsecutiveRuntimeErrors = 10;
         private uint _consecutiveRuntimeErrorCount;
@@ -54,7 +54,7 @@ namespace NewRelic.ServerMonitor.Core.Diagnostics
                 if (error != null)
                 {
                     // Diagnose
-                    _observeredErrors[error.Name] = 1 + _observeredErrors.GetValueOrDefault(error.Name);
+                    _observedErrors[error.Name] = 1 + _observedErrors.GetValueOrDefault(error.Name);
 
                     // Log it
                     var decoratedProtocolError = new Log4NetProtocolErrorLoggingDecorator(error);

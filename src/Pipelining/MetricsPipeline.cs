@@ -101,10 +101,10 @@ namespace NewRelic.ServerMonitor.Core.Pipelining
             var handler = handlerFactoryFunc();
             var deserializer = deserializerFactoryFunc();
             var resultHandler = resultHandlerFactoryFunc();
-            var diagnotics = diagnosticFactoryFunc();
+            var diagnostics = diagnosticFactoryFunc();
 
             // Compressor is not in this set, so disposing the pipeline does not dispose it.
-            _actors = new CompositeDisposable(scheduler, aggregator, indexAggregator, packager, serializer, handler, deserializer, resultHandler, diagnotics);
+            _actors = new CompositeDisposable(scheduler, aggregator, indexAggregator, packager, serializer, handler, deserializer, resultHandler, diagnostics);
 
             // ReSharper Dispose On Exception Inspection
             var subscriptions = new List<IDisposable>
@@ -119,7 +119,7 @@ namespace NewRelic.ServerMonitor.Core.Pipelining
                 ((IObservable<IMetrics>)resultHandler).Subscribe(aggregator),
                 ((IObservable<IMetricIndices>)resultHandler).Subscribe(indexAggregator),
                 ((IObservable<MetricIndexControlDirectives>)resultHandler).Subscribe(indexAggregator),
-                ((IObservable<IResponse>)resultHandler).Subscribe(diagnotics),
+                ((IObservable<IResponse>)resultHandler).Subscribe(diagnostics),
                 scheduler.Subscribe(aggregator)
             };
 

@@ -91,8 +91,8 @@ namespace NewRelic.ServerMonitor.Core.Serializing
 					return null; // object start
 				if (!reader.Read())
 					return null; // string is metric ID
-				string exceptionToken = reader.Value as string;
-				if (exceptionToken != "return_value")
+				string returnValueToken = reader.Value as string;
+				if (returnValueToken != "return_value")
 					return null;
 
 				if (!reader.Read())

@@ -39,16 +39,16 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Disk
 			base.Merge(metric);
 
 			// Merging a metric of another kind only combines count and time span.
-			var l = metric as LatencyMetric;
-			if (l == null)
+			var other = metric as LatencyMetric;
+			if (other == null)
 				return;
 
 			// Merging with a metric whose min is still zero keeps the min at zero.
-			_min = Math.Min(_min, l._min);
-			_max = Math.Max(_max, l._max);
-			_sum += l._sum;
-			_bytes += l._bytes;
-			_squaresSum += l._squaresSum;
+			_min = Math.Min(_min, other._min);
+			_max = Math.Max(_max, other._max);
+			_sum += other._sum;
+			_bytes += other._bytes;
+			_squaresSum += other._squaresSum;
 		}
 
 		public override IEnumerable<object> AsObjects()

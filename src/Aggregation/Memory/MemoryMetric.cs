@@ -41,15 +41,15 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Memory
 
 			base.Merge(metric);
 
-			var m = metric as MemoryMetric;
-			if (m == null)
+			var other = metric as MemoryMetric;
+			if (other == null)
 				return;
 
-			_min = Math.Min(_min, m._min);
-			_max = Math.Max(_max, m._max);
+			_min = Math.Min(_min, other._min);
+			_max = Math.Max(_max, other._max);
 			// Checked addition of the byte sums.
-			_sum = _sum.CheckedAdd(m._sum);
-			_squaresSum = _squaresSum + m._squaresSum;
+			_sum = _sum.CheckedAdd(other._sum);
+			_squaresSum = _squaresSum + other._squaresSum;
 		}
 
 		public override IEnumerable<object> AsObjects()

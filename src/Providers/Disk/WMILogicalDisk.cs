@@ -18,23 +18,23 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
         {
             DeviceId = deviceId;
 
-            var disksb = new StringBuilder( QUERY_1);
-            disksb.Append(EscapeWqlString(DeviceId));
-            disksb.Append( "'" );
+            var spaceQueryBuilder = new StringBuilder( SpaceQuery);
+            spaceQueryBuilder.Append(EscapeWqlString(DeviceId));
+            spaceQueryBuilder.Append( "'" );
 
-            _queryString = disksb.ToString();
+            _spaceQueryString = spaceQueryBuilder.ToString();
 
-            var perfrsb= new StringBuilder( QUERY_2 );
-            perfrsb.Append(EscapeWqlString(DeviceId));
-            perfrsb.Append("'");
+            var rawCountersQueryBuilder= new StringBuilder( RawCountersQuery );
+            rawCountersQueryBuilder.Append(EscapeWqlString(DeviceId));
+            rawCountersQueryBuilder.Append("'");
 
-            _queryString1 = perfrsb.ToString();
+            _rawCountersQueryString = rawCountersQueryBuilder.ToString();
 
-            var perffsb = new StringBuilder(QUERY_3);
-            perffsb.Append(EscapeWqlString(DeviceId));
-            perffsb.Append("'");
+            var formattedCountersQueryBuilder = new StringBuilder(FormattedCountersQuery);
+            formattedCountersQueryBuilder.Append(EscapeWqlString(DeviceId));
+            formattedCountersQueryBuilder.Append("'");
 
-            _queryString2 = perffsb.ToString();
+            _formattedCountersQueryString = formattedCountersQueryBuilder.ToString();
         }
 
         private static string EscapeWqlString(string value)
@@ -54,7 +54,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
         /// </summary>
         public LogicalDiskStats GetStats()
         {
-            using (var searcher = new ManagementObjectSearcher(_queryString))
+            using (var searcher = new ManagementObjectSearcher(_spaceQueryString))
             {
                 var results = searcher.Execute();
                 var result = results.FirstOrDefault();
@@ -98,33 +98,33 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
         /// </summary>
         public LogicalDiskIOStats GetIOStats()
         {
-            using (var searcher2 = new ManagementObjectSearcher( _queryString1 ) )using (var searcher1 = new ManagementObjectSearcher( _queryString2 ) )
+            using (var rawSearcher = new ManagementObjectSearcher( _rawCountersQueryString ) )using (var formattedSearcher = new ManagementObjectSearcher( _formattedCountersQueryString ) )
             {
 
-                var results2 = searcher2.Execute();
-                var result2 = results2.FirstOrDefault();
-                if ( result2 == null)
+                var rawResults = rawSearcher.Execute();
+                var rawResult = rawResults.FirstOrDefault();
+                if ( rawResult == null)
                     return null;
-                var results = searcher1.Execute();
-                var result = results.FirstOrDefault();
+                var formattedResults = formattedSearcher.Execute();
+                var formattedResult = formattedResults.FirstOrDefault();
 
-                if ( result == null )
+                if ( formattedResult == null )
                     return null;
 
                 //sampling the counters now - get all we need at once if possible
                 var now = new StatsMemento()
                 {
-                    TimeStamp = result2.GetPropertyValue("TimeStamp_Sys100NS", 0UL),
-                    ReadBytesPerSecond = result2.GetPropertyValue("DiskReadBytesPersec", 0UL),
-                    WriteBytesPerSecond = result2.GetPropertyValue("DiskWriteBytesPersec", 0UL),
-                    ReadsPerSecond = result2.GetPropertyValue("DiskReadsPersec", 0U),
-                    WritesPerSecond = result2.GetPropertyValue("DiskWritesPersec", 0U),
-                    AvgDiskSecPerRead = result2.GetPropertyValue("AvgDiskSecPerRead", 0U),
-                    AvgDiskSecPerReadBase = result2.GetPropertyValue("AvgDiskSecPerRead" +"_Base", 0U),
-                    AvgDiskSecPerWrite = result2.GetPropertyValue("AvgDiskSecPerWrite", 0U),
-                    AvgDiskSecPerWriteBase = result2.GetPropertyValue("AvgDiskSecPerWrite" +"_Base", 0U),
-                    PercentReadTime = result.GetPropertyValue("PercentDiskReadTime", 0UL),
-                    PercentWriteTime = result.GetPropertyValue("PercentDiskWriteTime", 0UL)
+                    TimeStamp = rawResult.GetPropertyValue("TimeStamp_Sys100NS", 0UL),
+                    ReadBytesPerSecond = rawResult.GetPropertyValue("DiskReadBytesPersec", 0UL),
+                    WriteBytesPerSecond = rawResult.GetPropertyValue("DiskWriteBytesPersec", 0UL),
+                    ReadsPerSecond = rawResult.GetPropertyValue("DiskReadsPersec", 0U),
+                    WritesPerSecond = rawResult.GetPropertyValue("DiskWritesPersec", 0U),
+                    AvgDiskSecPerRead = rawResult.GetPropertyValue("AvgDiskSecPerRead", 0U),
+                    AvgDiskSecPerReadBase = rawResult.GetPropertyValue("AvgDiskSecPerRead" +"_Base", 0U),
+                    AvgDiskSecPerWrite = rawResult.GetPropertyValue("AvgDiskSecPerWrite", 0U),
+                    AvgDiskSecPerWriteBase = rawResult.GetPropertyValue("AvgDiskSecPerWrite" +"_Base", 0U),
+                    PercentReadTime = formattedResult.GetPropertyValue("PercentDiskReadTime", 0UL),
+                    PercentWriteTime = formattedResult.GetPropertyValue("PercentDiskWriteTime", 0UL)
                 };
 
                 //store previous measurements
@@ -134,8 +134,8 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
                 if (before.TimeStamp == 0 || now.TimeStamp == 0 || now.TimeStamp == before.TimeStamp )
                     return null;
 
-                //get frequency from result2
-                var frequency = result2.GetPropertyValue("Frequency_Sys100NS", 0UL);
+                //get frequency from the raw counters
+                var frequency = rawResult.GetPropertyValue("Frequency_Sys100NS", 0UL);
                 // Without a frequency the timestamp delta cannot be turned into seconds.
                 if (frequency == 0 ){
                     return null;
@@ -178,13 +178,13 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
 
         #endregion
 
-        private readonly String _queryString;
-        private readonly String _queryString1;
-        private readonly String _queryString2;
+        private readonly String _spaceQueryString;
+        private readonly String _rawCountersQueryString;
+        private readonly String _formattedCountersQueryString;
 
-        private const string QUERY_2 = @"SELECT Name,DiskReadBytesPersec,DiskWriteBytesPersec,DiskReadsPersec,DiskWritesPersec,AvgDiskSecPerRead,AvgDiskSecPerRead_Base,AvgDiskSecPerWrite,AvgDiskSecPerWrite_Base,TimeStamp_Sys100NS,Frequency_Sys100NS FROM Win32_PerfRawData_PerfDisk_LogicalDisk WHERE Name='";
-        private const string QUERY_3 = @"SELECT PercentDiskReadTime,PercentDiskWriteTime FROM Win32_PerfFormattedData_PerfDisk_LogicalDisk WHERE Name='";
-        private const string QUERY_1 = @"SELECT VolumeName,Size,FreeSpace FROM Win32_LogicalDisk WHERE DeviceID = '";
+        private const string RawCountersQuery = @"SELECT Name,DiskReadBytesPersec,DiskWriteBytesPersec,DiskReadsPersec,DiskWritesPersec,AvgDiskSecPerRead,AvgDiskSecPerRead_Base,AvgDiskSecPerWrite,AvgDiskSecPerWrite_Base,TimeStamp_Sys100NS,Frequency_Sys100NS FROM Win32_PerfRawData_PerfDisk_LogicalDisk WHERE Name='";
+        private const string FormattedCountersQuery = @"SELECT PercentDiskReadTime,PercentDiskWriteTime FROM Win32_PerfFormattedData_PerfDisk_LogicalDisk WHERE Name='";
+        private const string SpaceQuery = @"SELECT VolumeName,Size,FreeSpace FROM Win32_LogicalDisk WHERE DeviceID = '";
         /// <summary>
         /// Replaced atomically so concurrent callers each get a distinct previous sample.
         /// </summary>

@@ -52,24 +52,24 @@ namespace NewRelic.ServerMonitor.Core.Providers.Memory
                 usableBytes = availableMem.GetPropertyValue("TotalPhysicalMemory", 0UL);
             }
 
-            var module = new List<WMIMemory>();
+            var modules = new List<WMIMemory>();
 
-            using(var results = new ManagementObjectSearcher(InstalledMemoryQuery))
+            using(var searcher = new ManagementObjectSearcher(InstalledMemoryQuery))
             {
-                var query = results.Execute();
+                var results = searcher.Execute();
 
                 // A failed query yields no rows; with no banks to split the memory over, there is
                 // nothing to report.
-                if (query == null || !query.Any())
+                if (results == null || !results.Any())
                     return null;
 
                 // Usable memory is split evenly across the banks, whatever each bank's Capacity
                 // is. For example, 8,589,934,592 usable bytes over 2 banks gives 4,294,967,296 per
                 // bank.
-                var usableBytesBankPortion = usableBytes / query.UCount();
-                s_log.DetectionHeader(() => String.Format("Detected {0} installed memory blocks",query.UCount()));
+                var usableBytesBankPortion = usableBytes / results.UCount();
+                s_log.DetectionHeader(() => String.Format("Detected {0} installed memory blocks",results.UCount()));
 
-                foreach (ManagementObject obj in query)
+                foreach (ManagementObject obj in results)
                 {
                     string bankLabel = obj.GetPropertyValue("BankLabel", string.Empty);
 
@@ -77,11 +77,11 @@ namespace NewRelic.ServerMonitor.Core.Providers.Memory
                     s_log.DetectionDetail(() => String.Format("    Capacity: {0:#,#}",capacity));
                     s_log.DetectionDetail(() => String.Format("    Usable  : {0:#,#}",usableBytesBankPortion));
 
-                    module.Add(new WMIMemory(bankLabel, capacity, usableBytesBankPortion));
+                    modules.Add(new WMIMemory(bankLabel, capacity, usableBytesBankPortion));
                 }
             }
 
-            return module;
+            return modules;
         }
     }
 }

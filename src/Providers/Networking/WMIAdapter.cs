@@ -58,9 +58,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Networking
 
         private AdapterStats QueryStatsInternal()
         {
-            using (ManagementObjectSearcher query = new ManagementObjectSearcher(_query))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(_query))
             {
-                var results = query.Execute();
+                var results = searcher.Execute();
 
                 if (results == null)
                     return null;

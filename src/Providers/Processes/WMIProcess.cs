@@ -79,9 +79,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
         private ProcessStats QueryStatsInternal()
         {
-            using (var queryTimeOut = new ManagementObjectSearcher(_queryString))
+            using (var searcher = new ManagementObjectSearcher(_queryString))
             {
-                var result = queryTimeOut.Execute().FirstOrDefault();
+                var result = searcher.Execute().FirstOrDefault();
 
                 if (result == null)
                 {

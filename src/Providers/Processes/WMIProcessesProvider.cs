@@ -49,9 +49,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
         private IEnumerable<IProcess> QueryProcessesInternal()
         {
-            using (var queryTimeOut = new ManagementObjectSearcher(ProcessesQuery))
+            using (var searcher = new ManagementObjectSearcher(ProcessesQuery))
             {
-                var results = queryTimeOut.Execute();
+                var results = searcher.Execute();
 
                 if (results == null)
                     return null;

@@ -184,14 +184,14 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
         {
             try
             {
-                using (var queryObj = new ManagementObjectSearcher(OperatingSystemQueryString))
+                using (var searcher = new ManagementObjectSearcher(OperatingSystemQueryString))
                 {
-                    var objectSearcherResult = queryObj.Execute();
-                    if (objectSearcherResult == null)
+                    var results = searcher.Execute();
+                    if (results == null)
                         return null;
 
                     // Only the first row is used.
-                    foreach (var managementObject in objectSearcherResult)
+                    foreach (var managementObject in results)
                     {
                         var name = managementObject.GetPropertyValue<string>("Caption", string.Empty);
 
@@ -227,15 +227,15 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
 
             try
             {
-                using (var queryObj = new ManagementObjectSearcher(ProcessorsQueryString))
+                using (var searcher = new ManagementObjectSearcher(ProcessorsQueryString))
                 {
-                    var objectSearcherResult = queryObj.Execute();
+                    var results = searcher.Execute();
                     // A null result returns null here, while an exception returns the list built
                     // so far; ArchitectureName handles both.
-                    if (objectSearcherResult == null)
+                    if (results == null)
                         return null;
 
-                    foreach (var managementObject in objectSearcherResult)
+                    foreach (var managementObject in results)
                     {
                         var deviceId = managementObject.GetPropertyValue<string>("DeviceId", string.Empty);
 
