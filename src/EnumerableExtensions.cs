@@ -59,7 +59,7 @@ namespace NewRelic.ServerMonitor.Core
 
             for (var i = 0; i < values.Length; i++)
             {
-                result = checked(result + (UInt32)values[i]);
+                result = checked(result + values[i]);
             }
 
             return result;

@@ -58,7 +58,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Memory
 			{
 				SampleCount,
 				_sum,
-				Convert.ToInt32(0),
+				0,
 				_min,
 				_max,
 				_squaresSum

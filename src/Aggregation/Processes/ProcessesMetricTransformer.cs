@@ -78,7 +78,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Processes
 			var cpus = cpusProvider.GetCpus();
 			// A null CPU list counts as one core, and Math.Max raises a zero sum to one, so the
 			// divisor in Transform is never zero.
-			var cores = (uint)(cpus != null ? cpus.Sum(d => d.LogicalCores) : 1);
+			var cores = cpus != null ? cpus.Sum(d => d.LogicalCores) : 1;
 			cores = Math.Max(1, cores); 
 			
 			Contract.Assume(cores >= 1);

@@ -120,9 +120,9 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
                     ReadsPerSecond = rawResult.GetPropertyValue("DiskReadsPersec", 0U),
                     WritesPerSecond = rawResult.GetPropertyValue("DiskWritesPersec", 0U),
                     AvgDiskSecPerRead = rawResult.GetPropertyValue("AvgDiskSecPerRead", 0U),
-                    AvgDiskSecPerReadBase = rawResult.GetPropertyValue("AvgDiskSecPerRead" +"_Base", 0U),
+                    AvgDiskSecPerReadBase = rawResult.GetPropertyValue("AvgDiskSecPerRead_Base", 0U),
                     AvgDiskSecPerWrite = rawResult.GetPropertyValue("AvgDiskSecPerWrite", 0U),
-                    AvgDiskSecPerWriteBase = rawResult.GetPropertyValue("AvgDiskSecPerWrite" +"_Base", 0U),
+                    AvgDiskSecPerWriteBase = rawResult.GetPropertyValue("AvgDiskSecPerWrite_Base", 0U),
                     PercentReadTime = formattedResult.GetPropertyValue("PercentDiskReadTime", 0UL),
                     PercentWriteTime = formattedResult.GetPropertyValue("PercentDiskWriteTime", 0UL)
                 };
@@ -150,10 +150,10 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
                 // The average only applies when the base counter grew; a reset or wrapped counter
                 // leaves the time at 0.
                 if (before.AvgDiskSecPerReadBase != 0 && now.AvgDiskSecPerReadBase != 0 && before.AvgDiskSecPerReadBase < now.AvgDiskSecPerReadBase  )
-                    totalReadTime = (((float)(now.AvgDiskSecPerRead - before.AvgDiskSecPerRead) * 1.0f / frequency) / ((float)(now.AvgDiskSecPerReadBase - before.AvgDiskSecPerReadBase) * 1.0f));
+                    totalReadTime = (((float)(now.AvgDiskSecPerRead - before.AvgDiskSecPerRead) / frequency) / (float)(now.AvgDiskSecPerReadBase - before.AvgDiskSecPerReadBase));
                 float totalWriteTime = 0;
                 if (before.AvgDiskSecPerWriteBase != 0 && now.AvgDiskSecPerWriteBase != 0 && before.AvgDiskSecPerWriteBase < now.AvgDiskSecPerWriteBase)
-                    totalWriteTime = (((float)(now.AvgDiskSecPerWrite - before.AvgDiskSecPerWrite) * 1.0f / frequency) / ((float)(now.AvgDiskSecPerWriteBase - before.AvgDiskSecPerWriteBase) * 1.0f));
+                    totalWriteTime = (((float)(now.AvgDiskSecPerWrite - before.AvgDiskSecPerWrite) / frequency) / (float)(now.AvgDiskSecPerWriteBase - before.AvgDiskSecPerWriteBase));
                 // Unsigned subtraction wraps to a very large value if a counter goes backwards.
                 var reads = now.ReadsPerSecond - before.ReadsPerSecond;
                 var writes = now.WritesPerSecond - before.WritesPerSecond ;
@@ -166,10 +166,10 @@ namespace NewRelic.ServerMonitor.Core.Providers.Disk
                     TotalReadTime = totalReadTime * reads,
                     TotalWriteTime = totalWriteTime * writes,
 
-                    ReadBytesPerSec = (float)(now.ReadBytesPerSecond - before.ReadBytesPerSecond) / ((float)diffSeconds * 1.0f),
-                    WriteBytesPerSec = (float)(now.WriteBytesPerSecond - before.WriteBytesPerSecond) / ((float)diffSeconds * 1.0f),
-                    ReadsPerSec = (float)(now.ReadsPerSecond - before.ReadsPerSecond) / ((float)diffSeconds * 1.0f),
-                    WritesPerSec = (float)(now.WritesPerSecond - before.WritesPerSecond) / ((float)diffSeconds * 1.0f),
+                    ReadBytesPerSec = (float)(now.ReadBytesPerSecond - before.ReadBytesPerSecond) / diffSeconds,
+                    WriteBytesPerSec = (float)(now.WriteBytesPerSecond - before.WriteBytesPerSecond) / diffSeconds,
+                    ReadsPerSec = (float)(now.ReadsPerSecond - before.ReadsPerSecond) / diffSeconds,
+                    WritesPerSec = (float)(now.WritesPerSecond - before.WritesPerSecond) / diffSeconds,
                     ReadPercent = now.PercentReadTime,
                     WritePercent = now.PercentWriteTime
                 };

@@ -116,12 +116,12 @@ namespace NewRelic.ServerMonitor.Core.Providers.Networking
                     RxErrorsDelta = curr.RxErrors - last.RxErrors,
 
                     // rates
-                    TxBytesPerSec = ((float)(curr.TxBytes - last.TxBytes) / ((float)elapsedSecs * 1)),
-                    RxBytesPerSec = ((float)(curr.RxBytes - last.RxBytes) / ((float)elapsedSecs * 1)),
-                    TxPacketsPerSec = ((float)(curr.TxPackets - last.TxPackets) /((float)elapsedSecs * 1)),
-                    RxPacketsPerSec = ((float)(curr.RxPackets - last.RxPackets) / ((float)elapsedSecs * 1)),
-                    TxErrorsPerSec = ((float)(curr.TxErrors - last.TxErrors) / ((float)elapsedSecs *1)),
-                    RxErrorsPerSec = ((float)(curr.RxErrors - last.RxErrors) / ((float)elapsedSecs * 1))
+                    TxBytesPerSec = ((float)(curr.TxBytes - last.TxBytes) / elapsedSecs),
+                    RxBytesPerSec = ((float)(curr.RxBytes - last.RxBytes) / elapsedSecs),
+                    TxPacketsPerSec = ((float)(curr.TxPackets - last.TxPackets) / elapsedSecs),
+                    RxPacketsPerSec = ((float)(curr.RxPackets - last.RxPackets) / elapsedSecs),
+                    TxErrorsPerSec = ((float)(curr.TxErrors - last.TxErrors) / elapsedSecs),
+                    RxErrorsPerSec = ((float)(curr.RxErrors - last.RxErrors) / elapsedSecs)
                 };
             }
         }

@@ -3,6 +3,7 @@ using System.Diagnostics.Contracts;
 using System.Linq;
 using System.Management;
 using System.Text;
+using System.Threading;
 using log4net.Util;
 
 
@@ -96,7 +97,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
                 // The swap is atomic, so concurrent callers each compare against their own
                 // previous sample.
-                var lastMemento = global::System.Threading.Interlocked.Exchange<StatsMemento>(ref _lastStatsMemento, newMemento);
+                var lastMemento = Interlocked.Exchange(ref _lastStatsMemento, newMemento);
 
                 //we need these values to proceed
                 if (lastMemento.TimeStamp == 0 || newMemento.TimeStamp == 0 || newMemento.TimeStamp == lastMemento.TimeStamp)
@@ -108,7 +109,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
                 // Raw counter deltas are divided and scaled to a percentage, e.g. 2,000,000 CPU
                 // ticks over 10,000,000 timestamp ticks gives 20.
-                var cpu = (float)(newMemento.CpuTime - lastMemento.CpuTime) * 1.0F / (((float)(newMemento.TimeStamp - lastMemento.TimeStamp)) * 1.0F) * 100;
+                var cpu = (float)(newMemento.CpuTime - lastMemento.CpuTime) / (float)(newMemento.TimeStamp - lastMemento.TimeStamp) * 100;
                 var ws = result.GetPropertyValue<UInt64>("WorkingSet", 0UL);
                 return new ProcessStats
                 {

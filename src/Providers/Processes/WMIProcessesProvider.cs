@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
+using System.Threading;
 using System.Threading.Tasks;
 using log4net.Util;
 
@@ -58,7 +59,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
 
                 // Swaps in an empty cache: processes seen before keep their WMIProcess and CPU
                 // baseline, while exited ones drop out.
-                var existingProcesses = global::System.Threading.Interlocked.Exchange<Dictionary<uint, WMIProcess>>(ref _processes, new Dictionary<uint, WMIProcess>());
+                var existingProcesses = Interlocked.Exchange(ref _processes, new Dictionary<uint, WMIProcess>());
 
                 foreach (var result in results)
                 {
@@ -77,7 +78,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Processes
                     }
 
                     //get process ID
-                    var processId = Convert.ToUInt32(result.GetPropertyValue<UInt32>("ProcessId", 0));
+                    var processId = result.GetPropertyValue<UInt32>("ProcessId", 0);
                     //process ID isn't set, skip it.
                     if (processId == 0)
                         continue;

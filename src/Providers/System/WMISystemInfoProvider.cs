@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -40,7 +41,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.System
         /// Each key in AWSEnvironmentKeys is appended to this prefix to form one request.
         /// </summary>
         private const string AWS_Metadata_URL_Prefix = "http://169.254.169.254/latest/meta-data/";
-        private static readonly string s_metadataUrlPrefix = global::System.Configuration.ConfigurationManager.AppSettings["AwsMetadataUrlPrefix"] ?? AWS_Metadata_URL_Prefix;
+        private static readonly string s_metadataUrlPrefix = ConfigurationManager.AppSettings["AwsMetadataUrlPrefix"] ?? AWS_Metadata_URL_Prefix;
         private static readonly ILog s_log = DI.GetLogger<WMISystemInfoProvider>();
 
         public string ArchitectureName
