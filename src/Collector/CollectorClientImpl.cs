@@ -125,7 +125,7 @@ namespace NewRelic.ServerMonitor.Core.Collector
 
 					// Parsing makes a response that is not a JSON object throw here, even though
 					// the parsed value is not used.
-					var response = AsDynamic(responseString);
+					AsDynamic(responseString);
 
 					return new ResponseContent(responseBody, System.Text.Encoding.Default, ContentEncoding.Identity);
 				}

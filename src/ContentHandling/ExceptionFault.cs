@@ -54,9 +54,7 @@ namespace NewRelic.ServerMonitor.Core.ContentHandling
         {
             Contract.Ensures(Contract.Result<string>() != null);
 
-            var toStringValue = string.Format("Fault: {0}", Exception.Message);
-
-            return toStringValue;
+            return string.Format("Fault: {0}", Exception.Message);
         }
     }
 }

@@ -148,9 +148,7 @@ namespace NewRelic.ServerMonitor.Core.Pipelining
             Contract.Requires(observer != null);
             Contract.Ensures(Contract.Result<IDisposable>() != null);
 
-            var result = _subject.Subscribe(observer);
-
-            return result;
+            return _subject.Subscribe(observer);
         }
         #endregion
     }

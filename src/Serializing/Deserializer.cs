@@ -14,13 +14,11 @@ namespace NewRelic.ServerMonitor.Core.Serializing
 		: IDeserializer
 	{
 		/// <summary>
-		/// The configured format is read but a JSON deserializer is always built.
+		/// The configured format is not consulted: a JSON deserializer is always built.
 		/// </summary>
 		public static IDeserializer GetInstance(IConfiguration configuration, Func<IContent, IResponse, IFault, IResultPackage> packageFactoryFunc)
 		{
 			Contract.Requires(configuration != null);
-
-			var format = configuration.DeserializeFormat;
 
 			return new Deserializer(
 				new JsonContentDeserializer(),

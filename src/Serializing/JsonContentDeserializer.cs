@@ -73,8 +73,7 @@ namespace NewRelic.ServerMonitor.Core.Serializing
 				if (exceptionMessage == null || exceptionReason == null)
 					return ProtocolErrorFactory.Create("UnexpectedProtocolResponse", jToken.ToString());
 				
-				var error = ProtocolErrorFactory.Create(exceptionMessage, exceptionReason);
-				return error;
+				return ProtocolErrorFactory.Create(exceptionMessage, exceptionReason);
 			}
 		}
 

@@ -16,9 +16,7 @@ namespace NewRelic.ServerMonitor.Core.Serializing
 	{
 		public static ISerializer GetInstance(IConfiguration configuration)
 		{
-			var serializeFormat = configuration.SerializeFormat;
-
-			// The configured format is read but JSON is always used.
+			// The configured format is not consulted: JSON is always used.
 			return new Serializer(new JsonContentSerializer());
 		}
 

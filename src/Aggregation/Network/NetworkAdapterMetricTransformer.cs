@@ -26,36 +26,21 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Network
 			foreach (var adapterSamples in rateSamples.GroupBy(s => s.Adapter))
 			{
 				// bytes
-				var totalBytesMetric = new TotalBytesRateMetric(adapterSamples.Key, adapterSamples);
 				// Each adapter adds nine metrics: bytes, packets and errors, each split into
 				// total, transmitted and received.
-				metrics.Add(totalBytesMetric);
-
-				var txBytesMetric = new TxBytesRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(txBytesMetric);
-
-				var rxBytesMetric = new RxBytesRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(rxBytesMetric);
+				metrics.Add(new TotalBytesRateMetric(adapterSamples.Key, adapterSamples));
+				metrics.Add(new TxBytesRateMetric(adapterSamples.Key, adapterSamples));
+				metrics.Add(new RxBytesRateMetric(adapterSamples.Key, adapterSamples));
 
 				// packets
-				var totalPacketsMetric = new TotalPacketsRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(totalPacketsMetric);
-
-				var txPacketsMetric = new TxPacketsRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(txPacketsMetric);
-
-				var rxPacketsMetric = new RxPacketsRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(rxPacketsMetric);
+				metrics.Add(new TotalPacketsRateMetric(adapterSamples.Key, adapterSamples));
+				metrics.Add(new TxPacketsRateMetric(adapterSamples.Key, adapterSamples));
+				metrics.Add(new RxPacketsRateMetric(adapterSamples.Key, adapterSamples));
 
 				// error
-				var totalErrorsMetric = new TotalErrorsRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(totalErrorsMetric);
-
-				var txErrorsMetric = new TxErrorsRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(txErrorsMetric);
-
-				var rxErrorsMetric = new RxErrorsRateMetric(adapterSamples.Key, adapterSamples);
-				metrics.Add(rxErrorsMetric);
+				metrics.Add(new TotalErrorsRateMetric(adapterSamples.Key, adapterSamples));
+				metrics.Add(new TxErrorsRateMetric(adapterSamples.Key, adapterSamples));
+				metrics.Add(new RxErrorsRateMetric(adapterSamples.Key, adapterSamples));
 			}
 			// Returned even when no rate samples were present, so callers get an empty collection
 			// rather than null.

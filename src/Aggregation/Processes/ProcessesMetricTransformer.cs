@@ -43,8 +43,7 @@ namespace NewRelic.ServerMonitor.Core.Aggregation.Processes
 					   Owner = byOwner.Key,
 					   PercentCpuTime = byName.Sum(d => d.PercentCpuTime) / _logicalCoresCount,
 					   WorkingSet = byName.Sum(d => d.WorkingSet)
-				   } into d
-				   select d)
+				   })
 					.ToList();
 
 			var topCpu

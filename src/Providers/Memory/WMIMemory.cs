@@ -29,8 +29,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Memory
         /// </summary>
         public MemoryStats GetStats()
         {
-            var supportsFullQuery = SupportsFullQuery();
-            return supportsFullQuery ? GetFullStats() : GetLimitedStats();
+            return SupportsFullQuery() ? GetFullStats() : GetLimitedStats();
         }
 
         private static MemoryStats GetFullStats()
