@@ -185,7 +185,7 @@ namespace NewRelic.ServerMonitor.Core.Collector
 			// Payload is [session id as an unsigned 32-bit number, time in whole seconds]; Ticks
 			// count 100 ns units, so dividing by 10,000,000 gives seconds. A session id that is
 			// not numeric makes Convert.ToUInt32 throw.
-			return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new object[] { Convert.ToUInt32(_session), DateTime.Now.Ticks / 10000000L }));
+			return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new object[] { Convert.ToUInt32(_session), DateTime.Now.Ticks / TimeSpan.TicksPerSecond }));
 		}
 
 		private static string CrackRedirectAddressFromResponse(dynamic response)
