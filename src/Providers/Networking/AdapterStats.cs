@@ -2,7 +2,7 @@ namespace NewRelic.ServerMonitor.Core.Providers.Networking
 {
     /// <summary>
     /// The deltas are counts since the previous reading. The per-second values divide those deltas
-    /// by the elapsed whole seconds.
+    /// by the elapsed seconds, fractions included.
     /// </summary>
     public class AdapterStats
     {
